@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+namespace G70xTool
+{
+    /// <summary>
+    /// Interaction logic for G710Tank_V1.xaml
+    /// </summary>
+    public partial class G710Tank_V1 : UserControl
+    {
+        protected G70xSystem.TankID id;
+
+        public event EventHandler? ButtonClicked;
+
+        protected void onButtonClicked()
+        {
+            ButtonClicked?.Invoke(this, EventArgs.Empty);
+        }
+
+        public G70xSystem.Tank TankConfig
+        { 
+            set
+            {
+                tank.Import(value);
+
+                if (tank.Supported)
+                {
+                    enabledCheck.IsChecked = tank.Enabled;
+                    specialCheck.IsChecked = tank.StackCal;
+                    alarmsCheckbox.IsChecked = (tank.WarningTarget != 0b1101) || (tank.ShutdownTarget != 0b1101);
+                }
+
+                this.Visibility = tank.Supported ? Visibility.Visible : Visibility.Hidden;
+                
+            }
+            get
+            {
+                tank.Enabled = enabledCheck.IsChecked.GetValueOrDefault();
+                tank.StackCal = specialCheck.IsChecked.GetValueOrDefault();
+
+                return tank;
+            }
+        }
+
+        public G70xSystem.TankID ID
+        {
+            get
+            {
+                return id;
+            }
+            set
+            {
+                id = value;
+
+                switch(id)
+                {
+                    case G70xSystem.TankID.DIESEL_ELECTROL:
+                    case G70xSystem.TankID.DIESEL_FUEL:
+                        liquidBG.Source = new BitmapImage(new Uri("/G70xTool;component/resources/wave_blue.png", UriKind.Relative));
+                        this.specialCheck.Content = "Stacked";
+                        break;
+
+                    case G70xSystem.TankID.GASOLINE_ELECTROL:
+                    case G70xSystem.TankID.GASOLINE_FUEL:
+                    case G70xSystem.TankID.GASOLINE_ETHANOL:
+                        liquidBG.Source = new BitmapImage(new Uri("/G70xTool;component/resources/wave_grey.png", UriKind.Relative));
+                        this.specialCheck.Content = "Stacked";
+                        break;
+
+                    case G70xSystem.TankID.HFO_ELECTROL:
+                    case G70xSystem.TankID.HFO_FUEL:
+                        liquidBG.Source = new BitmapImage(new Uri("/G70xTool;component/resources/wave_black_g.png", UriKind.Relative));
+                        this.specialCheck.Content = "Stacked";
+                        break;
+
+                    case G70xSystem.TankID.LPG:
+                        liquidBG.Source = new BitmapImage(new Uri("/G70xTool;component/resources/wave_lpg.png", UriKind.Relative));
+                        this.specialCheck.Content = "Calibrated";
+                        this.specialCheck.IsEnabled = false;
+                        break;
+                }
+
+                idText.Text = GetIdString((int)id);
+            }
+        }
+
+        public string GetIdString(int id)
+        {
+            if(Enum.IsDefined(typeof(G70xSystem.TankID), id))
+            {
+                return ((G70xSystem.TankID)id).ToString().Replace('_', ' ');
+            }
+            else
+            {
+                return "Undefined";
+            }
+        }
+        public G710Tank_V1()
+        {
+            InitializeComponent();
+            this.IsEnabledChanged += G710Tank_V1_IsEnabledChanged;
+        }
+
+        G70xSystem.Tank tank = new G70xSystem.Tank();
+
+        private void G710Tank_V1_IsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if(base.IsEnabled)
+            {
+                mainBorder.BorderBrush = Brushes.Black;
+                mainGrid.Background = Brushes.Transparent;
+                liquidBG.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                mainBorder.BorderBrush = Brushes.Gray;
+                mainGrid.Background = Brushes.LightGray;
+                liquidBG.Visibility = Visibility.Hidden;
+            }
+       }
+
+        private void alarmsButtonClicked(object sender, RoutedEventArgs e)
+        {
+            onButtonClicked();
+        }
+    }
+}
