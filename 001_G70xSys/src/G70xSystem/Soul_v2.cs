@@ -35,8 +35,8 @@ namespace G70xSystem
             var s = await Port.ReadLine("AT+SN?\r", 1000);
             if (s.success)
             {
-                Util.WriteLogLine(s.data);
-                string[] r = s.data.Split(',');
+                Util.WriteLogLine(s.response);
+                string[] r = s.response.Split(',');
 
                 if (r.Length > 1 && r[0].Contains("AT+SN"))
                 {
@@ -64,14 +64,14 @@ namespace G70xSystem
                 {
                     string[] v = new string[2];
 
-                    if (s.data.Length >= 4 && s.data.Substring(0, 4).Equals("CFG="))
+                    if (s.response.Length >= 4 && s.response.Substring(0, 4).Equals("CFG="))
                     {
-                        v[0] = s.data.Substring(0, 4);
-                        v[1] = s.data.Substring(4);
+                        v[0] = s.response.Substring(0, 4);
+                        v[1] = s.response.Substring(4);
                     }
                     else
                     {
-                        v = s.data.Split(",");
+                        v = s.response.Split(",");
                     }
 
                     if (v.Length > 1)
@@ -313,7 +313,7 @@ namespace G70xSystem
 
                                 if (s.success)
                                 {
-                                    string[] v = s.data.Split(',');
+                                    string[] v = s.response.Split(',');
 
                                     if (v.Length > 1)
                                     {

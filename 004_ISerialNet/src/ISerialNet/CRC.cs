@@ -19,7 +19,7 @@ namespace ISerialNet
             return crc;
         }
 
-        public static UInt32 CRC32_Ethernet(byte[] data, UInt32 firstCRC)
+        public static UInt32 CRC32_Ethernet(byte[] data, UInt32 firstCRC = 0xFFFFFFFF)
         {
             return CRC32(data, 0x04C11DB7, firstCRC);
         }

@@ -106,7 +106,7 @@ namespace ISerialNet
                 buffer.RemoveAt(0);
             return (true, temp);
         }
-        public async Task<(bool, string)> ReadLine(uint timeout)
+        public async Task<(bool success, string response)> ReadLine(uint timeout)
         {
             if (Mode != RxMode.Synchronous) { return (true, "To use this method switch ISerial Mode to RxMode::Synchronous"); }
             string s = string.Empty;
@@ -133,7 +133,7 @@ namespace ISerialNet
 
             return (result, s);
         }
-        public async Task<(bool, string)> ReadLine(string cmd, uint timeout)
+        public async Task<(bool success, string response)> ReadLine(string cmd, uint timeout)
         {
             await Write(cmd);
             return await ReadLine(timeout);
@@ -232,7 +232,7 @@ namespace ISerialNet
         Bluetooth,
         UDP,
         BluetoothLE,
-        HID
+        USBHID
     }
     public interface ITypeId
     {

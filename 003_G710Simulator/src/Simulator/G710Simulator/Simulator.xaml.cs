@@ -114,7 +114,7 @@ namespace G710Simulator
             uart.ConnectionChanged += Uart_ConnectionChanged;
             uart.LogEvent += Uart_LogEvent;
 
-            uart.Mode = RxMode.ASCII_Lines;
+            uart.Mode = RxMode.Synchronous;
             uart.NewLineChar = '\r';
             await uart.Open();
         }
