@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ISerialNet.BLE;
+using static ISerialNet.BLE;
 
 namespace G70xTool
 {

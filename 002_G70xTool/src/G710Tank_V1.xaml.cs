@@ -58,21 +58,21 @@ namespace G70xTool
 
                 switch(id)
                 {
-                    case G70xSystem.TankID.DIESEL_ELECTROL:
-                    case G70xSystem.TankID.DIESEL_FUEL:
+                    case G70xSystem.TankID.Fresh_1:
+                    case G70xSystem.TankID.Fresh_2:
                         liquidBG.Source = new BitmapImage(new Uri("/G70xTool;component/resources/wave_blue.png", UriKind.Relative));
                         this.specialCheck.Content = "Stacked";
                         break;
 
-                    case G70xSystem.TankID.GASOLINE_ELECTROL:
-                    case G70xSystem.TankID.GASOLINE_FUEL:
-                    case G70xSystem.TankID.GASOLINE_ETHANOL:
+                    case G70xSystem.TankID.Grey_1:
+                    case G70xSystem.TankID.Grey_2:
+                    case G70xSystem.TankID.Grey_3:
                         liquidBG.Source = new BitmapImage(new Uri("/G70xTool;component/resources/wave_grey.png", UriKind.Relative));
                         this.specialCheck.Content = "Stacked";
                         break;
 
-                    case G70xSystem.TankID.HFO_ELECTROL:
-                    case G70xSystem.TankID.HFO_FUEL:
+                    case G70xSystem.TankID.Black_1:
+                    case G70xSystem.TankID.Black_2:
                         liquidBG.Source = new BitmapImage(new Uri("/G70xTool;component/resources/wave_black_g.png", UriKind.Relative));
                         this.specialCheck.Content = "Stacked";
                         break;

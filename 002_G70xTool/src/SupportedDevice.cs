@@ -1,8 +1,8 @@
 using System;
 
 using ISerialNet;
-using ISerialNet.BLE;
-using ISerialNet.HIDPort;
+using static ISerialNet.BLE;
+using static ISerialNet.HIDPort;
 
 namespace G70xTool
 {

@@ -5,8 +5,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Collections.ObjectModel;
 using ISerialNet;
-using ISerialNet.BLE;
-using ISerialNet.HIDPort;
+using static ISerialNet.BLE;
+using static ISerialNet.HIDPort;
 using Microsoft.Win32;
 using System.ComponentModel;
 using System.Windows.Media.Imaging;
@@ -41,7 +41,7 @@ namespace G70xTool
                 {
                     switch (sys.Product)
                     {
-                        case Product.Soul_V1:
+                        case Product.SOUL:
                             {
                                 Soul_V1 device = new(sys);
                                 selectedDevice = soulUIV1;
@@ -49,8 +49,8 @@ namespace G70xTool
                                     Port?.Close();
                             }
                             break;
-                        case Product.BTP7_V1:
-                        case Product.Bluing_V1_4:
+                        case Product.G709:
+                        case Product.G709BTP7:
                             {
                                 BTP7v1 device = new(sys);
                                 selectedDevice = soulUIV2;
@@ -63,7 +63,7 @@ namespace G70xTool
                                     device.Update += Soul_Update;
                             }
                             break;
-                        case Product.Soul_V2:
+                        case Product.G708:
                             {
                                 Soul_V2 device = new(sys);
                                 selectedDevice = soulUIV2;
@@ -213,7 +213,7 @@ namespace G70xTool
             if (r.Result)
             {
                 bool readyToUpdate = false;
-                port.Mode = RxMode.ConsumeAll;
+                port.Mode = RxMode.Synchronous;
                 var result = await port.ReadLine("@?\r", 500);
                 if (result.Item1)
                 {
@@ -259,7 +259,7 @@ namespace G70xTool
                         devicesBox.IsEnabled = false;
                         updateButton.IsEnabled = false;
                         openFirmwareButton.IsEnabled = false;
-                        port.Mode = RxMode.ConsumeAll;
+                        port.Mode = RxMode.Synchronous;
 
                         FirmwareUpdater? upd = new G709BTP7Updater(port, fw!);
                         upd.Message += Upd_Message;
@@ -391,7 +391,7 @@ namespace G70xTool
             else
             {
                 //board removed
-                var dev = devices.FindIndex((SupportedDeviceUI uc) => { return uc.DeviceRecord.Equals(hidRecord); });
+                var dev = devices.ToList().FindIndex((SupportedDeviceUI uc) => { return uc.DeviceRecord.Equals(hidRecord); });
                 if (dev > -1)
                     devices.RemoveAt(dev);
             }
@@ -400,9 +400,9 @@ namespace G70xTool
         {
             switch (code)
             {
-                case ISerialNet.BLE.Scanner.AdvertisementCode.Other:
+                case ISerialNet.BLE.Scanner.AdvertisementCode.Update:
                     {
-                        var dev = devices.FindIndex((uc) => { return uc.DeviceRecord.Equals(adv); });
+                        var dev = devices.ToList().FindIndex((uc) => { return uc.DeviceRecord.Equals(adv); });
                         if (dev > -1)
                         {
                             if (adv != null && adv.ManufacturerData != null && adv.ManufacturerData.Length > 2)
@@ -417,13 +417,13 @@ namespace G70xTool
                         }
                     }
                     break;
-                case ISerialNet.BLE.Scanner.AdvertisementCode.Appeared:
+                case ISerialNet.BLE.Scanner.AdvertisementCode.New:
                     devices.Add(new SupportedDeviceUI(adv));
                     break;
 
-                case ISerialNet.BLE.Scanner.AdvertisementCode.GoAway:
+                case ISerialNet.BLE.Scanner.AdvertisementCode.Gone:
                     {
-                        int dev = devices.FindIndex((SupportedDeviceUI uc) => { return uc.DeviceRecord.Equals(adv); });
+                        int dev = devices.ToList().FindIndex((SupportedDeviceUI uc) => { return uc.DeviceRecord.Equals(adv); });
                         if (dev > -1)
                             devices.RemoveAt(dev);
                     }
@@ -570,7 +570,7 @@ namespace G70xTool
                     if (Port != null)
                     {
                         Port.Timeout = 250;
-                        Port.Mode = RxMode.ConsumeAll;
+                        Port.Mode = RxMode.Synchronous;
                         Port.LogEvent += Port_LogEvent;
                         Port.ConnectionChanged += Port_ConnectionChanged;
                         Port.Open();

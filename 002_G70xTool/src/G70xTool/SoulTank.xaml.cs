@@ -32,8 +32,8 @@ namespace G70xTool
                         specialCheck.Content = "Stacked";
                         break;
                     case TankID.Grey_1:
-                    case TankID.Lpg_Vapor:
-                    case TankID.NG:
+                    case TankID.Grey_2:
+                    case TankID.Grey_3:
                         liquidBG.Source = new BitmapImage(new Uri("/G70xTool;component/resources/wave_grey.png", UriKind.Relative));
                         specialCheck.Content = "Stacked";
                         break;
@@ -42,7 +42,7 @@ namespace G70xTool
                         liquidBG.Source = new BitmapImage(new Uri("/G70xTool;component/resources/wave_black_g.png", UriKind.Relative));
                         specialCheck.Content = "Stacked";
                         break;
-                    case TankID.Lpg_Liq:
+                    case TankID.LPG:
                         liquidBG.Source = new BitmapImage(new Uri("/G70xTool;component/resources/wave_lpg.png", UriKind.Relative));
                         specialCheck.Content = "Calibrated";
                         specialCheck.IsEnabled = false;

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 
 using G70xSystem;
-using static G70xSystem.ProductID;
+using static G70xSystem.Product;
 
 using System;
 
