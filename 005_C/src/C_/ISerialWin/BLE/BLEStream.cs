@@ -28,6 +28,7 @@ namespace ISerialNet
             protected CancellationTokenSource closing = new();
             protected byte[] pending = Array.Empty<byte>();
             protected int pendingOffset = 0;
+            protected bool disposed = false;
 
             public BLEStream(BluetoothLEDevice device_)
             {
@@ -90,8 +91,7 @@ namespace ISerialNet
                 {
                     reader.ReadBytes(data);
                 }
-                if (!received.IsAddingCompleted)
-                    received.Add(data);
+                received.Add(data);
             }
 
             private void Device_ConnectionStatusChanged(BluetoothLEDevice sender, object args)
@@ -113,7 +113,6 @@ namespace ISerialNet
                         pendingOffset = 0;
                     }
                     catch (OperationCanceledException) { return 0; }
-                    catch (InvalidOperationException) { return 0; }
                 }
                 int n = Math.Min(count, pending.Length - pendingOffset);
                 System.Buffer.BlockCopy(pending, pendingOffset, buffer, offset, n);
@@ -145,10 +144,10 @@ namespace ISerialNet
 
             protected override void Dispose(bool disposing)
             {
-                if (disposing && !closing.IsCancellationRequested)
+                if (disposing && !disposed)
                 {
+                    disposed = true;
                     closing.Cancel();
-                    received.CompleteAdding();
                     if (rxCharacteristic is not null)
                         rxCharacteristic.ValueChanged -= Rx_ValueChanged;
                     device.ConnectionStatusChanged -= Device_ConnectionStatusChanged;
