@@ -33,6 +33,8 @@ namespace G70xTool
                     specialCheck.IsChecked = tank.StackCal;
                     alarmsCheckbox.IsChecked = (tank.WarningTarget != 0b1101) || (tank.ShutdownTarget != 0b1101);
                 }
+                else
+                    enabledCheck.IsChecked = specialCheck.IsChecked = false;
 
                 this.Visibility = tank.Supported ? Visibility.Visible : Visibility.Hidden;
                 

@@ -15,7 +15,7 @@ namespace G70xDevice
         [DllImport("libc", SetLastError = true)] static extern int posix_openpt(int flags);
         [DllImport("libc", SetLastError = true)] static extern int grantpt(int fd);
         [DllImport("libc", SetLastError = true)] static extern int unlockpt(int fd);
-        [DllImport("libc", SetLastError = true)] static extern IntPtr ptsname(int fd);
+        [DllImport("libc", SetLastError = true)] static extern int ptsname_r(int fd, byte[] buf, nint buflen);
         [DllImport("libc", SetLastError = true)] static extern int open(string path, int flags);
         [DllImport("libc", SetLastError = true)] static extern int close(int fd);
         [DllImport("libc", SetLastError = true)] static extern nint read(int fd, byte[] buf, nint count);
@@ -38,9 +38,11 @@ namespace G70xDevice
         {
             this.answer = answer;
             master = posix_openpt(O_RDWR | O_NOCTTY);
-            if (master < 0 || grantpt(master) != 0 || unlockpt(master) != 0)
+            // ptsname_r: units made at once on other threads would share ptsname's buffer
+            byte[] name = new byte[128];
+            if (master < 0 || grantpt(master) != 0 || unlockpt(master) != 0 || ptsname_r(master, name, name.Length) != 0)
                 throw new IOException("No pseudo-terminal: errno " + Marshal.GetLastWin32Error());
-            SlavePath = Marshal.PtrToStringAnsi(ptsname(master))!;
+            SlavePath = Encoding.ASCII.GetString(name, 0, Array.IndexOf(name, (byte)0));
 
             // held open so that the master never reads EIO, and raw so that no byte is echoed or changed
             slave = open(SlavePath, O_RDWR | O_NOCTTY);

@@ -35,6 +35,8 @@ namespace G70xDevice
         public byte[] Configuration { get; } = new byte[40];
         public byte[] Levels { get; } = new byte[8];
         public short ActiveTank { get; set; }
+        /// <summary>How many of the next configuration and update answers come garbled, as on a noisy line</summary>
+        public int GarbledAnswers { get; set; }
         byte[]? pendingConfiguration;
 
         // bootloader
@@ -112,7 +114,7 @@ namespace G70xDevice
             if (line == "AT+SN?")
                 return [line + "," + Serial];
             if (line == "AT+CFG?")
-                return [line + "," + Convert.ToBase64String(Configuration)];
+                return [line + "," + (garbled() ? "#" : Convert.ToBase64String(Configuration))];
             if (line.StartsWith("AT+CFG="))
             {
                 try { pendingConfiguration = Convert.FromBase64String(line["AT+CFG=".Length..]); }
@@ -136,12 +138,22 @@ namespace G70xDevice
             }
             if (line.Length == 8 && line.StartsWith("AT+UPD?"))
             {
+                if (garbled())
+                    return [line + ",#"];
                 byte[] update = new byte[12];
                 Levels.CopyTo(update, 0);
                 BitConverter.GetBytes(ActiveTank).CopyTo(update, 10);
                 return [line + "," + Convert.ToBase64String(update)];
             }
             return ["ERROR"];
+        }
+
+        bool garbled()
+        {
+            if (GarbledAnswers == 0)
+                return false;
+            GarbledAnswers--;
+            return true;
         }
 
         // packets: UInt16 code, then 0 setup; 2 a slice; 3 end of sector; 5 end of image; 10 back to the application

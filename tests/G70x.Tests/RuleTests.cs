@@ -80,5 +80,16 @@ namespace G70x.Tests
             Assert.False(bad.FromBase64());
             Assert.Equal("not base64!", bad.ToString());
         }
+
+        [Fact]
+        public void RangesStartWhereTheyAreAsked()
+        {
+            Assert.Equal(new byte[] { 2, 3, 4 }, new ByteBuffer([0, 1, 2, 3, 4, 5], 2, 3).ToArray());
+
+            ThreadSafeBuffer received = new();
+            received.AddRange([1, 2, 3, 4, 5]);
+            Assert.Equal(new byte[] { 2, 3 }, received.TakeRange(1, 2));
+            Assert.Equal(new byte[] { 1, 4, 5 }, received.ToArray());
+        }
     }
 }

@@ -31,7 +31,7 @@ namespace G70x.Tests
         [InlineData("SOUL", Product.SOUL)]
         [InlineData("G708", Product.G708)]
         [InlineData("G709", Product.G709)]
-        [InlineData("G709BTP7", Product.G709)]
+        [InlineData("G709BTP7", Product.G709BTP7)]
         public async Task GetVersionReadsProductAndVersion(string product, Product expected)
         {
             using var unit = new Unit(product) { Version = "3.1.4" };
@@ -130,6 +130,8 @@ namespace G70x.Tests
 
             Assert.True(await soul.GetSerial());
             Assert.Equal("SN0042", soul.Serial);
+            unit.GarbledAnswers = 1;
+            Assert.False(await soul.GetConfiguration());
             Assert.True(await soul.GetConfiguration());
             var t = soul.Tanks[1];
             Assert.Equal((2, 5, 20, 90), (t.WarningTarget, t.ShutdownTarget, t.WarningSetpoint, t.ShutdownSetpoint));
@@ -158,7 +160,7 @@ namespace G70x.Tests
             soul.Tanks[3].Enabled = false;
             soul.OutputPolarity[11] = true;
             soul.OutputSwitchNC[4] = true;
-            await soul.Write();
+            Assert.True(await soul.Write());
 
             var back = new Soul_V2(sys);
             Assert.True(await back.GetConfiguration());
@@ -176,7 +178,7 @@ namespace G70x.Tests
         {
             using var unit = new Unit("G708");
             var soul = new Soul_V2(await Connection.Version(unit));
-            await soul.CalibrateLPG();
+            Assert.True(await soul.CalibrateLPG());
             Assert.True(unit.LpgCalibrated);
             soul.Port.Close();
         }
@@ -184,7 +186,8 @@ namespace G70x.Tests
         [Fact]
         public async Task StartRaisesUpdatesWithLevelsAndActiveTank()
         {
-            using var unit = new Unit("G708") { ActiveTank = 3 };
+            // the first answer is garbled: the updates go on with the next
+            using var unit = new Unit("G708") { ActiveTank = 3, GarbledAnswers = 1 };
             byte[] levels = [10, 20, 30, 40, 50, 60, 70, 101];
             levels.CopyTo(unit.Levels, 0);
             var sys = await Connection.Version(unit);
@@ -204,6 +207,18 @@ namespace G70x.Tests
         }
 
         [Fact]
+        public async Task QueriesStartedTogetherTakeThePortInTurn()
+        {
+            using var unit = new Unit("G708");
+            var soul = new Soul_V2(await Connection.Version(unit));
+            var reads = Enumerable.Range(0, 4).Select(_ => soul.GetConfiguration()).ToList();
+            var calibration = soul.CalibrateLPG();
+            Assert.All(await Task.WhenAll(reads), Assert.True);
+            Assert.True(await calibration);
+            soul.Port.Close();
+        }
+
+        [Fact]
         public async Task OnlyTheSaveKeyAtTheConfigurationsFrontStoresIt()
         {
             using var unit = new Unit("G709");
@@ -212,13 +227,13 @@ namespace G70x.Tests
             var soul = new Soul_V2(sys) { SaveKey = 0x1234 };
             Assert.True(await soul.GetConfiguration());
             soul.Tanks[0].WarningSetpoint = 33;
-            await soul.SetConfiguration();
+            Assert.False(await soul.SetConfiguration());
             Assert.Equal(0, unit.Configuration[1]);
 
             var display = new BTP7v1(sys) { SaveKey = 0x1234 };
             Assert.True(await display.GetConfiguration());
             display.Tanks[0].WarningSetpoint = 33;
-            await display.SetConfiguration();
+            Assert.True(await display.SetConfiguration());
             Assert.Equal(33, unit.Configuration[1]);
             sys.Port.Close();
         }

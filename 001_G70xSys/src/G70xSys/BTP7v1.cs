@@ -19,6 +19,7 @@ namespace G70xSystem
             configCommand.AddString(Convert.ToBase64String(payload));
             string cmdStr = configCommand.ToString() + '\r';
 
+            bool saved = false;
             await semaphoreWait();
             try
             {
@@ -29,6 +30,7 @@ namespace G70xSystem
                     {
                         var saveResult = await Port.ReadLine("AT+SAVE=" + SaveKey.ToString() + '\r', 500);
                         Util.WriteLogLine(saveResult.response ?? "");
+                        saved = saveResult.success && saveResult.response.Contains("OK");
                     }
                     else
                         Util.WriteLogLine("Saving settings failed: " + result.response);
@@ -38,7 +40,7 @@ namespace G70xSystem
                 else
                     Util.WriteLogLine("Saving settings failed, unexpected response: " + result.response);
             }finally { semaphoreRelease(); }
-            return false;
+            return saved;
         }
     }
 }

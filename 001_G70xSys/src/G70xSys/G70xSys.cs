@@ -51,6 +51,7 @@ namespace G70xSystem
         #region Internal data
 
         protected volatile bool portTaken;
+        private readonly object portLock = new();
         protected SynchronizationContext? oc;
         #endregion
 
@@ -60,7 +61,7 @@ namespace G70xSystem
             Port = _port;
         }
 
-        public void onUpdate(UpdatePacket update) => this.oc?.Post(_ => Update?.Invoke(this, update), null);
+        public void onUpdate(UpdatePacket update) => (this.oc ?? new SynchronizationContext()).Post(_ => Update?.Invoke(this, update), null);
 
         /// <summary>
         /// You generally ned to call this first thing when starting 
@@ -135,7 +136,7 @@ namespace G70xSystem
                 else if (token[0].Equals(Product.G709BTP7.ToString()))
                 {
                     Util.WriteLogLine("G709BTP7 product detected");
-                    Product = Product.G709;
+                    Product = Product.G709BTP7;
                     return true;
                 }
                 else if (token[0].Equals(Product.G708.ToString()))
@@ -222,9 +223,12 @@ namespace G70xSystem
 
         protected async Task semaphoreWait() => await Task.Run(() =>
         {
-            while (portTaken) Thread.Sleep(1);
+            while (true)
+            {
+                lock (portLock) { if (!portTaken) { portTaken = true; break; } }
+                Thread.Sleep(1);
+            }
             Port?.Clear();
-            portTaken = true;
         });
 
         protected void semaphoreRelease() => portTaken = false;

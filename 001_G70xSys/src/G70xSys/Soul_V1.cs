@@ -251,12 +251,13 @@ namespace G70xSystem
             {
                 string raw = Util.CleanString(result.ToString());
                 var payload = raw.Split(['\r']);
-                if (payload[payload.Length - 2].Equals("OK"))
+                bool saved = payload[payload.Length - 2].Equals("OK");
+                if (saved)
                     Util.WriteLogLine("Saved successfully");
                 else
                     Util.WriteLogLine("Save failed");
                 Util.WriteLogLine(raw);
-                return true;
+                return saved;
             }
             else
                 Util.WriteLogLine("No response to save command");
@@ -270,13 +271,14 @@ namespace G70xSystem
             {
                 string raw = Util.CleanString(result.ToString());
                 var payload = raw.Split(['\r']);
-                if (raw.Contains("ERROR"))
+                bool calibrated = !raw.Contains("ERROR");
+                if (!calibrated)
                     Util.WriteLogLine("Calibration failed");
                 else
                     Util.WriteLogLine("Calibrated LPG successfully");
 
                 Util.WriteLogLine(raw);
-                return true;
+                return calibrated;
             }
             else
                 Util.WriteLogLine("No calibration response");

@@ -82,6 +82,10 @@ namespace G70xSystem
                     }
                 }
             }
+            catch (FormatException e)
+            {
+                Util.WriteLogLine("Bad configuration: " + e.Message);
+            }
             finally
             {
                 semaphoreRelease();
@@ -110,6 +114,7 @@ namespace G70xSystem
 
                         r = await Port.ReadLine("AT+SAVE=0\r", 500);
                         Util.WriteLogLine(r.data ?? "");
+                        return r.success && r.data.Contains("OK");
                     }
                     else
                     {
@@ -133,6 +138,7 @@ namespace G70xSystem
         {
             Util.WriteLogLine("Calibrating LPG...");
             ByteBuffer b = new();
+            bool calibrated = false;
 
             await semaphoreWait();
             try
@@ -148,6 +154,7 @@ namespace G70xSystem
                     {
                         if (l[1].Contains("CALIBRATION OK"))
                         {
+                            calibrated = true;
                             await Port.ReadLine("AT+SAVE=" + SaveKey.ToString() + "\r", 150);
 
                         }
@@ -160,7 +167,7 @@ namespace G70xSystem
             }
             finally
             { semaphoreRelease(); }
-            return false;
+            return calibrated;
         }
 
         public override async Task<bool> Write()
@@ -321,7 +328,7 @@ namespace G70xSystem
 
                                         G70xSys.UpdatePacket u = new G70xSys.UpdatePacket();
                                         u.Levels.AddRange(bytes);
-                                        if(bytes.Length > 10)
+                                        if(bytes.Length > 11)
                                         {
                                             ByteBuffer b = new(bytes);
                                             var at = b.GetInt16(10);
@@ -338,6 +345,10 @@ namespace G70xSystem
                                 }
 
                                 sw.Restart();
+                            }
+                            catch (FormatException e)
+                            {
+                                Util.WriteLogLine("Bad update: " + e.Message);
                             }
                             finally
                             {

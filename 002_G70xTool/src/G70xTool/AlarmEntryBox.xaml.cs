@@ -20,13 +20,16 @@ namespace G70xTool
             set { contentBox.Text = value; }
         }
 
+        /// <summary>
+        /// The setpoint, a tank level in percent: larger numbers stand for 100
+        /// </summary>
         public byte GetValue()
         {
-            byte value=0;
+            int value=0;
 
-            byte.TryParse(contentBox.Text, out value);
+            int.TryParse(contentBox.Text, out value);
 
-            return value;
+            return (byte)Math.Min(value, 100);
         }
 
         public bool Above

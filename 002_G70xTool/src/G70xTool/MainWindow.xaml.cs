@@ -268,6 +268,9 @@ namespace G70xTool
                         upd.Update();
                     }
                 }
+                // no update: the port closes, and its disconnection detaches these handlers
+                if (!readyToUpdate)
+                    port.Close();
             }
             else
             {

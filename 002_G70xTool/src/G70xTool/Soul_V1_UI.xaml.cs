@@ -275,7 +275,7 @@ namespace G70xTool
             SaveFileDialog successDialog = new();
             successDialog.InitialDirectory = MainWindow.presetsDir;
             successDialog.Filter = "70x Settings File | *.s7x";
-            successDialog.DefaultExt = "ncal";
+            successDialog.DefaultExt = "s7x";
 
             if (successDialog.ShowDialog() == true)
             {

@@ -24,7 +24,7 @@ namespace ISerialNet
             if (start < b.Length)
             {
                 int bytesInArray = b.Length - start;
-                int bytesToCopy = bytesInArray < start + len ? bytesInArray : len;
+                int bytesToCopy = bytesInArray < len ? bytesInArray : len;
                 byte[] b2 = new byte[bytesToCopy];
 
                 Buffer.BlockCopy(b, start, b2, 0, bytesToCopy);

@@ -31,7 +31,7 @@ namespace ISerialNet
         }
         public void Stop()
         {
-            sw.Reset();
+            lock (sw_lock) { sw.Reset(); }
         }
         async protected void checkSW() 
         {
@@ -46,7 +46,7 @@ namespace ISerialNet
                         currentTime = sw.ElapsedMilliseconds;
                         run = sw.IsRunning;
                     }
-                    System.Threading.Thread.Sleep(Timeout);
+                    System.Threading.Thread.Sleep((int)Math.Max(1, Timeout - currentTime));
                 } while (currentTime < Timeout & run);
                 lock (sw_lock)
                 {

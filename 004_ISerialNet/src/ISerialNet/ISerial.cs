@@ -90,8 +90,7 @@ namespace ISerialNet
                     }
                     
                 });
-                var b = new ByteBuffer(buffer.ToArray()); 
-                buffer.Clear();
+                var b = new ByteBuffer(buffer.TakeRange(0, buffer.Count));
                 return b;
             }
             else 
@@ -108,7 +107,7 @@ namespace ISerialNet
         }
         public async Task<(bool success, string response)> ReadLine(uint timeout)
         {
-            if (Mode != RxMode.Synchronous) { return (true, "To use this method switch ISerial Mode to RxMode::Synchronous"); }
+            if (Mode != RxMode.Synchronous) { return (false, "To use this method switch ISerial Mode to RxMode::Synchronous"); }
             string s = string.Empty;
             bool result = true;
             await Task.Run(() =>
@@ -217,7 +216,7 @@ namespace ISerialNet
 
         private void Sw_TimeoutEvent(object? sender, EventArgs e)
         {
-           var b = new ByteBuffer(buffer.ToArray());buffer.Clear();
+           var b = new ByteBuffer(buffer.TakeRange(0, buffer.Count));
             OnDataReceived(b);
         }
     }

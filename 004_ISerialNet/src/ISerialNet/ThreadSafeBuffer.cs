@@ -40,7 +40,7 @@ namespace ISerialNet
                     int countToTake = start + count < Count ? count : Count - start;
                     for (int i = 0; i < countToTake; i++)
                     {
-                        b.Add(this[0]);RemoveAt(0);
+                        b.Add(this[start]);RemoveAt(start);
                          
                     }
                 }

@@ -3,7 +3,7 @@ namespace ISerialNet
     public class UniversalDeviceRecord
     {
         public object NativeRecord { get; protected set; }
-        public string Description { get { return NativeRecord.ToString() ?? "Null Record"; } }
+        public string Description { get { return NativeRecord?.ToString() ?? "Null Record"; } }
         public UniversalDeviceRecord(object nativeRecord_)
         {
             NativeRecord = nativeRecord_;

@@ -35,6 +35,7 @@ public class HIDPort : ISerial
 
     protected HidDevice device { get; set; }
     protected ConcurrentQueue<byte[]> txQueue = new(); 
+    protected SemaphoreSlim txLock = new(1, 1);
     private readonly int reportSize = 62;
 
     public HIDPort(DeviceRecord devInfo)
@@ -150,32 +151,37 @@ public class HIDPort : ISerial
     }
     public override async Task Write(byte[] data)
     {
-        if (txQueue.Count == 0)
+        await txLock.WaitAsync();
+        try
         {
-            await Task.Run(async () =>
+            if (txQueue.Count == 0)
             {
-                ByteBuffer buffData = new ByteBuffer(data);
-                do
+                await Task.Run(async () =>
                 {
-                    var buffRead = buffData.GetRange(0, buffData.Count < reportSize ? buffData.Count : reportSize);
-                    buffData.RemoveRange(0, buffRead.Count);
-                    buffRead.InsertRange(0, new byte[] { 0x01, 0x00, (byte)buffRead.Count });
-
-                    await stream!.WriteAsync(buffRead.ToArray());
-                    if (buffData.Count == 0 && txQueue.Count > 0)
+                    ByteBuffer buffData = new ByteBuffer(data);
+                    do
                     {
-                        byte[] packet = [];
-                        if (txQueue.TryDequeue(out packet))
-                        {
-                            buffData = new ByteBuffer(packet);
-                        }
-                    }
+                        var buffRead = buffData.GetRange(0, buffData.Count < reportSize ? buffData.Count : reportSize);
+                        buffData.RemoveRange(0, buffRead.Count);
+                        buffRead.InsertRange(0, new byte[] { 0x01, 0x00, (byte)buffRead.Count });
 
-                } while (buffData.Count > 0);
+                        await stream!.WriteAsync(buffRead.ToArray());
+                        if (buffData.Count == 0 && txQueue.Count > 0)
+                        {
+                            byte[] packet = [];
+                            if (txQueue.TryDequeue(out packet))
+                            {
+                                buffData = new ByteBuffer(packet);
+                            }
+                        }
+
+                    } while (buffData.Count > 0);
+                }
+                );
             }
-            );
+            else { txQueue.Enqueue(data); }
         }
-        else { txQueue.Enqueue(data); }
+        finally { txLock.Release(); }
     }
 
     protected override string getPortDescription()
@@ -202,7 +208,7 @@ public class HIDPort : ISerial
         public List<DeviceRecord> Devices { get; protected set; } = new();
         public List<VidPidPair> Filter { get; protected set; } = new();
 
-        protected SynchronizationContext? oc = SynchronizationContext.Current;
+        protected SynchronizationContext? oc = SynchronizationContext.Current ?? new SynchronizationContext();
         public Scanner()
         {
         }
@@ -251,15 +257,12 @@ public class HIDPort : ISerial
                                 };
                             }
 
-                            foreach (var m in this.Devices)
+                            foreach (var m in this.Devices.ToList())
                             {
                                 if (DateTime.UtcNow - m.TimeStamp > TimeSpan.FromMilliseconds(1005))
                                 {
-                                    oc?.Post(_ =>
-                                        {
-                                            this.Devices.Remove(m);
-                                            OnHidAttachmentEvent(m, false);
-                                        }, null);
+                                    this.Devices.Remove(m);
+                                    OnHidAttachmentEvent(m, false);
                                 }
                             }
                             refreshTimer.Restart();

@@ -60,7 +60,7 @@ namespace G710Simulator
 
                             if(buf.FromB64())
                             {
-                                for(int i = 0; i < 7; i++)
+                                for(int i = 0; i < 7 && i < buf.Count; i++)
                                 {
                                     remote_states[i] = ((List<byte>)buf)[i];
                                 }

@@ -19,6 +19,7 @@ namespace ISerialNet
             protected void onLogEvent(string text) => LogEvent?.Invoke(text);
 
             protected BluetoothLEDevice device;
+            protected GattDeviceService? serialService;
             protected GattCharacteristic? rxCharacteristic;
             protected GattCharacteristic? txCharacteristic;
             protected GattWriteOption writeOption = GattWriteOption.WriteWithResponse;
@@ -68,6 +69,10 @@ namespace ISerialNet
                         continue;
 
                     notify.ValueChanged += Rx_ValueChanged;
+                    serialService = service;
+                    foreach (var other in services.Services)
+                        if (other != service)
+                            other.Dispose();
                     rxCharacteristic = notify;
                     txCharacteristic = write;
                     if (!write.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write))
@@ -80,6 +85,8 @@ namespace ISerialNet
                     onLogEvent("Serial service " + service.Uuid + ", " + maxPayload + " bytes a write");
                     return true;
                 }
+                foreach (var service in services.Services)
+                    service.Dispose();
                 onLogEvent("No serial service found");
                 return false;
             }
@@ -150,6 +157,7 @@ namespace ISerialNet
                     closing.Cancel();
                     if (rxCharacteristic is not null)
                         rxCharacteristic.ValueChanged -= Rx_ValueChanged;
+                    serialService?.Dispose();
                     device.ConnectionStatusChanged -= Device_ConnectionStatusChanged;
                     device.Dispose();
                 }

@@ -21,8 +21,8 @@ namespace ISerialNet
             protected bool activeScan;
             // To show an example of receiving advertisements, we defiend an advertisement watcher.
             // This will enable us to define our prefered advertising packet parameters.
-            protected static BluetoothLEAdvertisementWatcher watcher;
-            protected static SynchronizationContext oContext;
+            protected BluetoothLEAdvertisementWatcher watcher;
+            protected SynchronizationContext oContext;
 
             // To be used in an event
             public event EventHandler UpdateAvailable;
@@ -164,7 +164,7 @@ namespace ISerialNet
 
                     watcher.Start();
                     IsRunning = true;
-                    while (watcher.Status != BluetoothLEAdvertisementWatcherStatus.Stopped)
+                    while (watcher.Status != BluetoothLEAdvertisementWatcherStatus.Stopped && watcher.Status != BluetoothLEAdvertisementWatcherStatus.Aborted)
                     {
                         Thread.Sleep(1);
                     }

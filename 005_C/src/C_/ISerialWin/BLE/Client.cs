@@ -90,6 +90,7 @@ namespace ISerialNet
                         }
                         else
                         {
+                            bleStream.Dispose();
                             connecting = false;
                             result = new ConnectionResponse(false, "BLE device not supported");
                         }
@@ -98,6 +99,7 @@ namespace ISerialNet
                     }
                     catch(Exception e)
                     {
+                        device.Dispose();
                         connecting = false;
                         result = new ConnectionResponse(false, e.Message);
                     }

@@ -122,13 +122,15 @@ namespace ISerialNet
                         
                         if (sw.ElapsedMilliseconds > 1000)
                         {
-                            foreach (DeviceRecord adv in Advertisements)
+                            DeviceRecord[] current;
+                            lock (Advertisements) current = Advertisements.ToArray();
+                            foreach (DeviceRecord adv in current)
                             {
                                 if(adv?.Timestamp is not null && DateTime.UtcNow - adv.Timestamp > new TimeSpan(0, 0, (int)(AdvertisementTimeout / 1000)))
                                 {
                                     oContext?.Post(s => {
                                         OnDeviceBroadcast(adv, AdvertisementCode.Gone);
-                                        Advertisements.Remove(adv);
+                                        lock (Advertisements) Advertisements.Remove(adv);
                                     }, null);
                                 }
                             }
@@ -189,18 +191,21 @@ namespace ISerialNet
                         return;
                 }
 
-                if(!Advertisements.Contains(adb))
+                lock (Advertisements)
                 {
-                    Advertisements.Add(adb);
-                    OnDeviceBroadcast(adb, AdvertisementCode.New);
-                }
-                else
-                {
-                    int index = Advertisements.IndexOf(adb);
-                    if(index > -1)
+                    if(!Advertisements.Contains(adb))
                     {
-                        Advertisements[index].Update(args);
-                        OnDeviceBroadcast(Advertisements[index], AdvertisementCode.Update);
+                        Advertisements.Add(adb);
+                        OnDeviceBroadcast(adb, AdvertisementCode.New);
+                    }
+                    else
+                    {
+                        int index = Advertisements.IndexOf(adb);
+                        if(index > -1)
+                        {
+                            Advertisements[index].Update(args);
+                            OnDeviceBroadcast(Advertisements[index], AdvertisementCode.Update);
+                        }
                     }
                 }
 

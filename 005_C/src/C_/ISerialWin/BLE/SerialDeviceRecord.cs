@@ -35,6 +35,7 @@ namespace ISerialNet
                 Address = args.BluetoothAddress;
                 Contents = args.Advertisement;
                 Type = args.AdvertisementType;
+                Update(args);
             }
             #region INotifyPropertyChanged Members
             public event PropertyChangedEventHandler? PropertyChanged;
