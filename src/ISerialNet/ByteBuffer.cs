@@ -280,8 +280,7 @@ namespace ISerialNet
         {
             try
             {
-                bool result = Convert.ToBoolean(this[location]);
-                return result;
+                return Convert.ToBoolean(this[location]);
             }
             catch
             { return false; }

@@ -5,13 +5,12 @@ namespace ISerialNet
        public static UInt32 CRC32(byte[] data,UInt32 poly,UInt32 firstCRC)
         {            
             UInt32 crc = firstCRC;
-            UInt32 crcPoly = poly;
             foreach (byte b in data)
             {                
                 crc ^=  (UInt32)(b << 24);
                 for (int i = 0; i < 8; i++)
                 {
-                    if ((crc & 0x80000000) != 0) { crc = (crc << 1) ^ crcPoly; } 
+                    if ((crc & 0x80000000) != 0) { crc = (crc << 1) ^ poly; } 
                     else { crc <<= 1; }
 
                 }
@@ -27,7 +26,6 @@ namespace ISerialNet
         public static UInt16 CRC16(byte[] data,UInt16 poly,UInt16 firstCRC) 
         {
             UInt16 crc = firstCRC;
-            UInt16 crcPoly=poly;
             for(int j = 0; j < data.Length; j++) 
             {
                 crc ^= (UInt16)(data[j] << 8);
@@ -35,7 +33,7 @@ namespace ISerialNet
                 {
                     if ((crc & 0x8000) > 0)
                     {
-                        crc = (UInt16)((crc << 1) ^ crcPoly);                        
+                        crc = (UInt16)((crc << 1) ^ poly);                        
                     }
                     else
                     {
@@ -43,7 +41,7 @@ namespace ISerialNet
                     }
                 }
             }
-            return (crc);
+            return crc;
         }
         public static UInt16 CRC16_CCITT(byte[] data, UInt16 firstCRC)
         {

@@ -77,9 +77,8 @@ public class HIDPort : ISerial
 
         public override bool Equals(object? obj)
         {
-            if (obj is DeviceRecord)
+            if (obj is DeviceRecord rcd)
             {
-                var rcd = (DeviceRecord)obj;
                 return this.Serial.Equals(rcd.Serial);
             }
 
@@ -94,11 +93,10 @@ public class HIDPort : ISerial
         {
             if (Port == null)
             {
-                var s = new HIDPort(this)
+                Port = new HIDPort(this)
                 {
                     Timeout = 250
                 };
-                Port = s;
             }
             return Port;
         }
@@ -168,8 +166,7 @@ public class HIDPort : ISerial
                         await stream!.WriteAsync(buffRead.ToArray());
                         if (buffData.Count == 0 && txQueue.Count > 0)
                         {
-                            byte[] packet = [];
-                            if (txQueue.TryDequeue(out packet))
+                            if (txQueue.TryDequeue(out var packet))
                             {
                                 buffData = new ByteBuffer(packet);
                             }

@@ -90,8 +90,7 @@ namespace ISerialNet
                     }
                     
                 });
-                var b = new ByteBuffer(buffer.TakeRange(0, buffer.Count));
-                return b;
+                return new ByteBuffer(buffer.TakeRange(0, buffer.Count));
             }
             else 
             { return new ByteBuffer(); }
@@ -164,10 +163,10 @@ namespace ISerialNet
                 while (true)
                 {
                     byte[] src = new byte[128];
-                    int readed = await stream!.ReadAsync(src, 0, src.Length);
-                    if (readed <= 0) {  break; }
+                    int bytesRead = await stream!.ReadAsync(src, 0, src.Length);
+                    if (bytesRead <= 0) {  break; }
                     int index = 0;
-                    processData(src, readed);
+                    processData(src, bytesRead);
                    switch (Mode)
                     {
                         case RxMode.Synchronous:
@@ -216,8 +215,7 @@ namespace ISerialNet
 
         private void Sw_TimeoutEvent(object? sender, EventArgs e)
         {
-           var b = new ByteBuffer(buffer.TakeRange(0, buffer.Count));
-            OnDataReceived(b);
+            OnDataReceived(new ByteBuffer(buffer.TakeRange(0, buffer.Count)));
         }
     }
     public enum IType

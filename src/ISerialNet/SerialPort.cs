@@ -19,10 +19,10 @@ public class SerialPort : ISerial
                 var tokens = serialDevice.GetFriendlyName().Split('(');
                 string friendlyName = tokens[0].Trim();
 
-                DeviceRecord tmp = new(serialDevice.GetFileSystemName(), friendlyName);
-                if (!tmp.Description.Contains("Bluetooth") || IncludeBluetoothPorts)
+                DeviceRecord record = new(serialDevice.GetFileSystemName(), friendlyName);
+                if (!record.Description.Contains("Bluetooth") || IncludeBluetoothPorts)
                 {
-                    fileList.Add(tmp);
+                    fileList.Add(record);
                 }
             }
             return fileList;
@@ -74,11 +74,10 @@ public class SerialPort : ISerial
         {
             if (Port == null)
             {
-                var s = new SerialPort(this)
+                Port = new SerialPort(this)
                 {
                     Timeout = 250
                 };
-                Port = s;
             }
             return Port;
         }
