@@ -1,16 +1,10 @@
-using HidSharp.Experimental;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Timers;
-using Windows.Data.Text;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
-using Windows.Devices.Bluetooth.Background;
-using Windows.System;
 
 namespace ISerialNet
 {
@@ -53,9 +47,9 @@ namespace ISerialNet
                 {
                     BluetoothLEManufacturerData manufacturerSection = data[0];
                     byte[] d = new byte[manufacturerSection.Data.Length];
-                    using (var Reader = Windows.Storage.Streams.DataReader.FromBuffer(manufacturerSection.Data))
+                    using (var reader = Windows.Storage.Streams.DataReader.FromBuffer(manufacturerSection.Data))
                     {
-                        Reader.ReadBytes(d);
+                        reader.ReadBytes(d);
                     }
                     return d;
                 }
@@ -121,8 +115,8 @@ namespace ISerialNet
 
                 await Task.Run(() =>
                 {
-                    Stopwatch Timer = new Stopwatch();
-                    Timer.Start();
+                    Stopwatch timer = new Stopwatch();
+                    timer.Start();
                     watcher = new BluetoothLEAdvertisementWatcher();
                     watcher.ScanningMode = activeScan ? BluetoothLEScanningMode.Active : BluetoothLEScanningMode.Passive;
                     watcher.AdvertisementFilter.Advertisement = new BluetoothLEAdvertisement { LocalName = Name };
@@ -131,7 +125,7 @@ namespace ISerialNet
 
                     // Begin watching out for events.
                     watcher.Start();
-                    while (Timer.ElapsedMilliseconds <= duration)
+                    while (timer.ElapsedMilliseconds <= duration)
                     {
                         if (watcher.Status == BluetoothLEAdvertisementWatcherStatus.Stopped)
                             break;
@@ -221,9 +215,9 @@ namespace ISerialNet
                 {
                     ids.Add(ManufacturerData[i].CompanyId);
                     byte[] d = new byte[ManufacturerData[i].Data.Length];
-                    using (var Reader = Windows.Storage.Streams.DataReader.FromBuffer(ManufacturerData[i].Data))
+                    using (var reader = Windows.Storage.Streams.DataReader.FromBuffer(ManufacturerData[i].Data))
                     {
-                        Reader.ReadBytes(d);
+                        reader.ReadBytes(d);
                     }
                     data.Add(d);
 

@@ -1,9 +1,7 @@
 using System;
 using System.ComponentModel;
 using Windows.Devices.Bluetooth.Advertisement;
-using Windows.Foundation;
 using Windows.Storage.Streams;
-using HidSharp;
 
 namespace ISerialNet
 {
@@ -53,7 +51,7 @@ namespace ISerialNet
             public void Update(BluetoothLEAdvertisementReceivedEventArgs adv)
             {
                 Contents = adv.Advertisement;
-                if((adv.IsScanResponse)) 
+                if (adv.IsScanResponse)
                 {
                     ScanResponse = getDataFromAdvertisement();
                 }
@@ -73,9 +71,9 @@ namespace ISerialNet
                 {
                     BluetoothLEManufacturerData manufacturerSection = data[0];
                     byte[] d = new byte[manufacturerSection.Data.Length];
-                    using (var Reader = Windows.Storage.Streams.DataReader.FromBuffer(manufacturerSection.Data))
+                    using (var reader = DataReader.FromBuffer(manufacturerSection.Data))
                     {
-                        Reader.ReadBytes(d);
+                        reader.ReadBytes(d);
                     }
                     return d;
                 }

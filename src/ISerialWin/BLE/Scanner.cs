@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using Windows.Devices.Enumeration;
 using Windows.Devices.Bluetooth.Advertisement;
 using System.Threading;
 using System.Threading.Tasks;
@@ -169,8 +168,7 @@ namespace ISerialNet
             }
             private void Watcher_Received(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
             {
-                BluetoothLEAdvertisement adv = args.Advertisement;
-                DeviceRecord adb = new DeviceRecord(args);
+                DeviceRecord record = new DeviceRecord(args);
 
                 if (ShowConnectableOnly == true && args.IsConnectable == false)
                 {
@@ -181,7 +179,7 @@ namespace ISerialNet
                     bool match = false;
                     foreach(string filter in Filter)
                     {
-                        if (adb.Name.Contains(filter))
+                        if (record.Name.Contains(filter))
                         {
                             match = true;
                             break;
@@ -193,14 +191,14 @@ namespace ISerialNet
 
                 lock (Advertisements)
                 {
-                    if(!Advertisements.Contains(adb))
+                    if(!Advertisements.Contains(record))
                     {
-                        Advertisements.Add(adb);
-                        OnDeviceBroadcast(adb, AdvertisementCode.New);
+                        Advertisements.Add(record);
+                        OnDeviceBroadcast(record, AdvertisementCode.New);
                     }
                     else
                     {
-                        int index = Advertisements.IndexOf(adb);
+                        int index = Advertisements.IndexOf(record);
                         if(index > -1)
                         {
                             Advertisements[index].Update(args);
