@@ -75,7 +75,7 @@ namespace G70xSystem
         {
             GenericFirmware firmware = UpdatePayload!;
             ByteBuffer pkt = new();
-            pkt.AddUInt16((ushort)0);
+            pkt.AddUInt16(0);
             pkt.AddUInt16((ushort)firmware.Sectors.Count);
 
             pkt.ToBase64();

@@ -64,7 +64,7 @@ namespace G70xSystem
         public void onUpdate(UpdatePacket update) => (this.oc ?? new SynchronizationContext()).Post(_ => Update?.Invoke(this, update), null);
 
         /// <summary>
-        /// You generally ned to call this first thing when starting 
+        /// You generally need to call this first thing when starting 
         /// </summary>
         /// <returns></returns>
         public async Task<bool> GetVersion()
@@ -163,13 +163,13 @@ namespace G70xSystem
                 var subtoken = token[4].Split('.');
                 if (subtoken.Length > 2)
                 {
-                    Maj = subtoken[0][0] - 48;
+                    Maj = subtoken[0][0] - '0';
                     Maj = Maj > 0 && Maj < 10 ? Maj : 0;
 
-                    Min = subtoken[1][0] - 48;
+                    Min = subtoken[1][0] - '0';
                     Min = (Min > 0) && (Min < 10) ? Min : 0;
 
-                    Build = subtoken[2][0] - 48;
+                    Build = subtoken[2][0] - '0';
                     Build = (Build > 0) && (Build < 10) ? Build : 0;
                     if (Maj > 0)
                     {

@@ -270,7 +270,6 @@ namespace G70xSystem
             if (result.Count > 0)
             {
                 string raw = Util.CleanString(result.ToString());
-                var payload = raw.Split(['\r']);
                 bool calibrated = !raw.Contains("ERROR");
                 if (!calibrated)
                     Util.WriteLogLine("Calibration failed");

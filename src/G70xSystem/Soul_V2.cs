@@ -331,9 +331,7 @@ namespace G70xSystem
                                         if(bytes.Length > 11)
                                         {
                                             ByteBuffer b = new(bytes);
-                                            var at = b.GetInt16(10);
-
-                                            u.ActiveTank = at;
+                                            u.ActiveTank = b.GetInt16(10);
                                         }
                                         else
                                         {

@@ -11,8 +11,6 @@ namespace G70xSystem
 
         public static TextMessage? LogHandler { get; set; } = innerLogHandler;
 
-        static System.Threading.SynchronizationContext appContext = new();
-
         static void innerLogHandler(string msg)
         {
             Console.WriteLine(msg);
