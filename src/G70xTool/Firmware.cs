@@ -30,8 +30,6 @@ namespace G70xTool
 
                 this.Size += sectors[i].Length;
             }
-
-            return;
         }
 
         public static List<byte[]> SplitIntoChunks(byte[] array, int chunkSize)

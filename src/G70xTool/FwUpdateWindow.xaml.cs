@@ -24,7 +24,7 @@ namespace G70xTool
             Port = port;
         }
 
-        private (bool,ushort) getSaveKey()
+        private (bool valid, ushort key) getSaveKey()
         {
             ushort key = 0;
 
@@ -60,11 +60,11 @@ namespace G70xTool
 
         private void updateButtonClick(object sender, RoutedEventArgs e)
         {
-            var key = getSaveKey();
+            var saveKey = getSaveKey();
 
-            if (key.Item1)
+            if (saveKey.valid)
             {
-                string cmd = string.Concat("AT+BOOTL=", key.Item2.ToString(),'\r');
+                string cmd = string.Concat("AT+BOOTL=", saveKey.key.ToString(),'\r');
                 Port?.Write(cmd);
             }
         }
@@ -78,7 +78,6 @@ namespace G70xTool
             {
                 byte[] binary = System.IO.File.ReadAllBytes(openFileDialog.FileName);
                 Firmware firmware = new Firmware(0x08080000, binary, 256);
-                return;
             }
         }
     }

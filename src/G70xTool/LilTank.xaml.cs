@@ -63,25 +63,6 @@ namespace G70xTool
             }
         }
 
-        private enum Exception : int
-        {
-            None = 100,
-            SHT = 101,
-            OPN = 102,
-            BCE = 103,
-            STA = 104,
-            NTO = 105,
-            NBO = 106,
-            NCA = 107,
-            CHK = 108,
-            OUT = 109,
-            DIS = 110,
-            INI = 111,
-            BID = 112,
-            NA = 113,
-            UNK = 114
-        }
-
         public byte Level
         {
             get { return level; }
@@ -97,14 +78,14 @@ namespace G70xTool
                 }
                 else if (level < 113)
                 {
-                    Exception status = (Exception)level;
+                    G70xSystem.TankException status = (G70xSystem.TankException)level;
                     this.stateText.Text = status.ToString();
 
                     this.progressBar.Value = 0;
                 }
                 else if (level < 114)
                 {
-                    Exception status = (Exception)level;
+                    G70xSystem.TankException status = (G70xSystem.TankException)level;
                     this.stateText.Text = status.ToString();
                     this.idTag.Background = Brushes.Gray;
                     this.idTag.Foreground = Brushes.LightGray;

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -215,22 +214,20 @@ namespace G70xTool
                 bool readyToUpdate = false;
                 port.Mode = RxMode.Synchronous;
                 var result = await port.ReadLine("@?\r", 500);
-                if (result.Item1)
+                if (result.success)
                 {
-                    Util.WriteLogLine(result.Item2);
-                    if (result.Item2.Contains("APP"))
+                    Util.WriteLogLine(result.response);
+                    if (result.response.Contains("APP"))
                     {
-                        int i = 0;
-                        var com = "AT+BOOTL=" + i + "\r";
-                        var resu = await port.ReadLine(com, 500);
-                        if (resu.Item1)
+                        var bootResult = await port.ReadLine("AT+BOOTL=0\r", 500);
+                        if (bootResult.success)
                         {
-                            Util.WriteLogLine(resu.Item2);
+                            Util.WriteLogLine(bootResult.response);
                             //wait for the firmware to switch to the bootloader
                             Thread.Sleep(500);
                             result = await port.ReadLine("@?\r", 500);
-                            if (result.Item1)
-                                if (result.Item2.Contains("BOOT"))
+                            if (result.success)
+                                if (result.response.Contains("BOOT"))
                                 {
                                     readyToUpdate = true;
                                     Thread.Sleep(500);
@@ -245,7 +242,7 @@ namespace G70xTool
                             }
                         }
                     }
-                    else if (result.Item2.Contains("BOOT"))
+                    else if (result.response.Contains("BOOT"))
                     {
                         readyToUpdate = true;
                     }
@@ -355,8 +352,7 @@ namespace G70xTool
             {
                 settings.WindowWidth = this.Width;
                 settings.WindowHeight = this.Height;
-                var stngs = System.Text.Json.JsonSerializer.Serialize(settings);
-                outputFile.Write(stngs);
+                outputFile.Write(System.Text.Json.JsonSerializer.Serialize(settings));
             }
 
         }
@@ -411,7 +407,7 @@ namespace G70xTool
                             if (adv != null && adv.ManufacturerData != null && adv.ManufacturerData.Length > 2)
                             {
                                 //we need to append the broadcast bit. this also resets the UI so we don't want to do it on every packet.
-                                bool broadcastState = Convert.ToBoolean((adv.ManufacturerData[2] & 0x80));
+                                bool broadcastState = Convert.ToBoolean(adv.ManufacturerData[2] & 0x80);
                                 devices[dev].Selected = broadcastState;
                                 devicesBox.Items.Refresh();
                                 if (selectedDeviceFromList?.DeviceRecord?.Equals(adv) == true)
@@ -627,7 +623,7 @@ namespace G70xTool
         {
             selectedDevice?.calibrateButtonClick();
         }
-        #region ScaleValue Depdency Property
+        #region ScaleValue Dependency Property
 
         public static readonly DependencyProperty ScaleValueProperty = DependencyProperty.Register("ScaleValue", typeof(double), typeof(MainWindow), new UIPropertyMetadata(1.0, new PropertyChangedCallback(OnScaleValueChanged), new CoerceValueCallback(OnCoerceScaleValue)));
 

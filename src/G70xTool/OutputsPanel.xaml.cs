@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 
 namespace G70xTool
 {
@@ -34,7 +33,7 @@ namespace G70xTool
             {
                 polPanel.IsEnabled = true;
                 switchPanel.IsEnabled = true;
-                selectedOuput.Text = (outputsList.SelectedItem as ListBoxItem)?.Content as string ?? "X";
+                selectedOutput.Text = (outputsList.SelectedItem as ListBoxItem)?.Content as string ?? "X";
                 vRadio.IsChecked = OutputPolarity[index];
                 gndRadio.IsChecked = !vRadio.IsChecked;
                 ncRadio.IsChecked = OutputSwitchNC[index];

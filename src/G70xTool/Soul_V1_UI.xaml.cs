@@ -27,9 +27,6 @@ namespace G70xTool
 
         private void Soul_V1_UI_Loaded(object sender, RoutedEventArgs e)
         {
-            // get the preset directory
-            var files = Directory.GetFiles(MainWindow.presetsDir);
-
             // reload the recent presets menu
             reloadPresets();
         }
@@ -66,7 +63,6 @@ namespace G70xTool
             if (res.Count > 0)
             {
                 var resStr = Util.CleanString(res.ToString());
-                var resStrs = resStr.Split('\r');
                 if (resStr.Contains("ERROR"))
                 {
                     MessageBox.Show("Calibration failed");
@@ -172,13 +168,13 @@ namespace G70xTool
         async Task<bool> DeviceControl.TakeOver(G70xSys _sys)
         {
             // check that we've got a model
-            if (_sys is Soul_V1 == false)
+            if (_sys is not Soul_V1 soul)
             {
                 Util.WriteLogLine("Object passed to Soul_V1_UI is not a SoulV1 class");
                 return false;
             }
             // link soul pointer
-            Soul = _sys as Soul_V1;
+            Soul = soul;
 
 
             // get the soul firmware version
@@ -232,9 +228,6 @@ namespace G70xTool
             try
             {
                 var resJSON = File.ReadAllText(path);
-                JsonSerializerOptions options = new();
-                options.WriteIndented = true;
-                options.IncludeFields = true;
 
                 G70xSys? res = JsonSerializer.Deserialize<G70xSys>(resJSON);
                 if (res is not null)
@@ -272,19 +265,19 @@ namespace G70xTool
             uiToRam(soul);
 
             // save data to a file
-            SaveFileDialog successDialog = new();
-            successDialog.InitialDirectory = MainWindow.presetsDir;
-            successDialog.Filter = "70x Settings File | *.s7x";
-            successDialog.DefaultExt = "s7x";
+            SaveFileDialog saveDialog = new();
+            saveDialog.InitialDirectory = MainWindow.presetsDir;
+            saveDialog.Filter = "70x Settings File | *.s7x";
+            saveDialog.DefaultExt = "s7x";
 
-            if (successDialog.ShowDialog() == true)
+            if (saveDialog.ShowDialog() == true)
             {
-                JsonSerializerOptions options = new JsonSerializerOptions(new JsonSerializerOptions() 
+                JsonSerializerOptions options = new JsonSerializerOptions()
                 {
                     WriteIndented = true
-                });
+                };
                 string resJSON = JsonSerializer.Serialize(soul, options);
-                using (StreamWriter outputFile = new StreamWriter(successDialog.FileName))
+                using (StreamWriter outputFile = new StreamWriter(saveDialog.FileName))
                 {
                     outputFile.WriteLine(resJSON);
                 }
