@@ -54,15 +54,15 @@ namespace G710Simulator
                         Console.Write(command);
                         var retval = await port.ReadLine(command, 500);
 
-                        if (retval.Item1)
+                        if (retval.success)
                         {
-                            var buf = new ISerialNet.ByteBuffer(retval.Item2);
+                            var buf = new ISerialNet.ByteBuffer(retval.response);
 
                             if(buf.FromB64())
                             {
                                 for(int i = 0; i < 7 && i < buf.Count; i++)
                                 {
-                                    remote_states[i] = ((List<byte>)buf)[i];
+                                    remote_states[i] = buf[i];
                                 }
                             }    
                             
@@ -217,9 +217,9 @@ namespace G710Simulator
         {
             var device = deviceList.SelectedItem;
 
-            if (device is ISerialNet.SerialPort.DeviceRecord)
+            if (device is ISerialNet.SerialPort.DeviceRecord record)
             {
-                await connectToSerial((device as ISerialNet.SerialPort.DeviceRecord) ?? new("COM1", "Fake Port"));
+                await connectToSerial(record);
             }
             else
             {
