@@ -115,8 +115,8 @@ namespace G70xSystem
                 pkt = new(resp.response);
                 if ( pkt.FromBase64() )
                 {
-                    int locCRC = pkt.GetInt32(0);
-                    onMessage("Local CRC: " + sector.CRC32E.ToString("X8") + " Remote CRC: " + locCRC.ToString("X8") + "\r");
+                    int remoteCRC = pkt.GetInt32(0);
+                    onMessage("Local CRC: " + sector.CRC32E.ToString("X8") + " Remote CRC: " + remoteCRC.ToString("X8") + "\r");
                 }
             }
             else

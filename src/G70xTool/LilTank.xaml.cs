@@ -35,7 +35,7 @@ namespace G70xTool
             progressBar.Maximum = 100;
             progressBar.Minimum = 0;
 
-            Level = 113;
+            Level = (byte)G70xSystem.TankException.NA;
         }
 
         public bool Selected
@@ -101,7 +101,7 @@ namespace G70xTool
 
         public void Reset()
         {
-            Level = 113;
+            Level = (byte)G70xSystem.TankException.NA;
         }
     }
 }
