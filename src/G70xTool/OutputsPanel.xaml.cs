@@ -18,11 +18,11 @@ namespace G70xTool
             InitializeComponent();
         }
 
-        public void Init(List<bool> _pol, List<bool> _no)
+        public void Init(List<bool> _pol, List<bool> _nc)
         {
             outputsList.UnselectAll();
             OutputPolarity = _pol;
-            OutputSwitchNC = _no;
+            OutputSwitchNC = _nc;
         }
 
         private void outputSelected(object sender, SelectionChangedEventArgs e)
